@@ -2,7 +2,9 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
+using Device = SharpDX.Direct3D11.Device;
 using DxResult = SharpDX.Result;
+using MapFlags = SharpDX.Direct3D11.MapFlags;
 
 namespace UzakDestek.Client.Capture;
 
