@@ -1,0 +1,57 @@
+// Stand-in for a Windows audio device: NAudio.Wasapi's loopback capture of the default
+// output device, which doesn't exist off Windows. The sound "playing" on that device is
+// the WAV file named by LOOPBACK_WAV; without it the device is silent and sends nothing.
+using System.Diagnostics;
+
+namespace NAudio.Wave;
+
+public sealed class WasapiLoopbackCapture : IDisposable
+{
+    private readonly string? _path = Environment.GetEnvironmentVariable("LOOPBACK_WAV");
+    private Thread? _thread;
+    private volatile bool _stopped;
+
+    public WasapiLoopbackCapture()
+    {
+        if (_path == null) return;
+        using var reader = new WaveFileReader(_path);
+        WaveFormat = reader.WaveFormat;
+    }
+
+    public WaveFormat WaveFormat { get; } = new(48000, 16, 2);
+
+    public event EventHandler<WaveInEventArgs>? DataAvailable;
+
+    public void StartRecording()
+    {
+        if (_path == null || _thread != null) return;
+        _thread = new Thread(PlayOnce) { IsBackground = true };
+        _thread.Start();
+    }
+
+    /// <summary>Hands the file on in chunks of about 10 ms, each once it has "played".</summary>
+    private void PlayOnce()
+    {
+        using var reader = new WaveFileReader(_path);
+        int rate = WaveFormat.AverageBytesPerSecond;
+        var chunk = new byte[Math.Max(WaveFormat.BlockAlign, rate / 100 / WaveFormat.BlockAlign * WaveFormat.BlockAlign)];
+        var clock = Stopwatch.StartNew();
+        long played = 0;
+        int n;
+        while (!_stopped && (n = reader.Read(chunk, 0, chunk.Length)) > 0)
+        {
+            played += n;
+            int wait = (int)(played * 1000 / rate - clock.ElapsedMilliseconds);
+            if (wait > 0) Thread.Sleep(wait);
+            if (!_stopped) DataAvailable?.Invoke(this, new WaveInEventArgs(chunk, n));
+        }
+    }
+
+    public void StopRecording() => _stopped = true;
+
+    public void Dispose()
+    {
+        StopRecording();
+        if (_thread != Thread.CurrentThread) _thread?.Join();
+    }
+}
