@@ -33,13 +33,13 @@ public sealed class DxgiDesktopCapture : IDisposable
         {
             CreateDeviceResources(outputIndex);
             _running = true;
-            _loop = CaptureLoopAsync(targetFps, _cts.Token);
+            _loop = Task.Run(() => CaptureLoopAsync(targetFps, _cts.Token));
         }
         catch
         {
             /* DXGI acilmak olmadi: GDI yedek */
             _running = true;
-            _loop = GdiFallbackLoopAsync(targetFps, _cts.Token);
+            _loop = Task.Run(() => GdiFallbackLoopAsync(targetFps, _cts.Token));
         }
     }
 
