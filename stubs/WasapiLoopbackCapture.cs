@@ -1,8 +1,6 @@
 // Stand-in for a Windows audio device: NAudio.Wasapi's loopback capture of the default
 // output device, which doesn't exist off Windows. The sound "playing" on that device is
 // the WAV file named by LOOPBACK_WAV; without it the device is silent and sends nothing.
-using System.Diagnostics;
-
 namespace NAudio.Wave;
 
 public sealed class WasapiLoopbackCapture : IDisposable
@@ -33,16 +31,12 @@ public sealed class WasapiLoopbackCapture : IDisposable
     private void PlayOnce()
     {
         using var reader = new WaveFileReader(_path);
-        int rate = WaveFormat.AverageBytesPerSecond;
-        var chunk = new byte[Math.Max(WaveFormat.BlockAlign, rate / 100 / WaveFormat.BlockAlign * WaveFormat.BlockAlign)];
-        var clock = Stopwatch.StartNew();
-        long played = 0;
+        var clock = new RealTimeClock(WaveFormat);
+        var chunk = clock.NewBuffer();
         int n;
         while (!_stopped && (n = reader.Read(chunk, 0, chunk.Length)) > 0)
         {
-            played += n;
-            int wait = (int)(played * 1000 / rate - clock.ElapsedMilliseconds);
-            if (wait > 0) Thread.Sleep(wait);
+            clock.Play(n);
             if (!_stopped) DataAvailable?.Invoke(this, new WaveInEventArgs(chunk, n));
         }
     }

@@ -1,8 +1,6 @@
 // Stand-in for a Windows audio device: NAudio.WinMM's WaveOutEvent (winmm.dll), which
 // doesn't exist off Windows. Like a sound card it pulls the provider at real-time pace;
 // what it plays goes to the WAV file named by WAVEOUT_WAV, or nowhere without it.
-using System.Diagnostics;
-
 namespace NAudio.Wave;
 
 public sealed class WaveOutEvent : IDisposable
@@ -27,17 +25,13 @@ public sealed class WaveOutEvent : IDisposable
         var format = _source!.WaveFormat;
         string? path = Environment.GetEnvironmentVariable("WAVEOUT_WAV");
         using var writer = path == null ? null : new WaveFileWriter(path, format);
-        int rate = format.AverageBytesPerSecond;
-        var buffer = new byte[Math.Max(format.BlockAlign, rate / 100 / format.BlockAlign * format.BlockAlign)];
-        var clock = Stopwatch.StartNew();
-        long played = 0;
+        var clock = new RealTimeClock(format);
+        var buffer = clock.NewBuffer();
         int n;
         while (!_stopped && (n = _source.Read(buffer, 0, buffer.Length)) > 0)
         {
             writer?.Write(buffer, 0, n);
-            played += n;
-            int wait = (int)(played * 1000 / rate - clock.ElapsedMilliseconds);
-            if (wait > 0) Thread.Sleep(wait);
+            clock.Play(n);
         }
     }
 
