@@ -5,6 +5,9 @@ using UzakDestek.Client.Audio;
 using UzakDestek.Client.Network;
 using Xunit;
 
+// The capture's loop keeps pool threads busy, which would hold up the audio's socket reads.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace UzakDestek.Client.Tests;
 
 /// <summary>Both sides use the fixed port, so these tests run one at a time, in this one class.</summary>
