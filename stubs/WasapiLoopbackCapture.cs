@@ -5,24 +5,23 @@ namespace NAudio.Wave;
 
 public sealed class WasapiLoopbackCapture : IDisposable
 {
-    private readonly string? _path = Environment.GetEnvironmentVariable("LOOPBACK_WAV");
+    private readonly WaveFileReader? _reader;
     private Thread? _thread;
     private volatile bool _stopped;
 
     public WasapiLoopbackCapture()
     {
-        if (_path == null) return;
-        using var reader = new WaveFileReader(_path);
-        WaveFormat = reader.WaveFormat;
+        string? path = Environment.GetEnvironmentVariable("LOOPBACK_WAV");
+        if (path != null) _reader = new WaveFileReader(path);
     }
 
-    public WaveFormat WaveFormat { get; } = new(48000, 16, 2);
+    public WaveFormat WaveFormat => _reader?.WaveFormat ?? new(48000, 16, 2);
 
     public event EventHandler<WaveInEventArgs>? DataAvailable;
 
     public void StartRecording()
     {
-        if (_path == null || _thread != null) return;
+        if (_reader == null || _thread != null) return;
         _thread = new Thread(PlayOnce) { IsBackground = true };
         _thread.Start();
     }
@@ -30,11 +29,10 @@ public sealed class WasapiLoopbackCapture : IDisposable
     /// <summary>Hands the file on in chunks of about 10 ms, each once it has "played".</summary>
     private void PlayOnce()
     {
-        using var reader = new WaveFileReader(_path);
         var clock = new RealTimeClock(WaveFormat);
         var chunk = clock.NewBuffer();
         int n;
-        while (!_stopped && (n = reader.Read(chunk, 0, chunk.Length)) > 0)
+        while (!_stopped && (n = _reader!.Read(chunk, 0, chunk.Length)) > 0)
         {
             clock.Play(n);
             if (!_stopped) DataAvailable?.Invoke(this, new WaveInEventArgs(chunk, n));
@@ -47,5 +45,6 @@ public sealed class WasapiLoopbackCapture : IDisposable
     {
         StopRecording();
         if (_thread != Thread.CurrentThread) _thread?.Join();
+        _reader?.Dispose();
     }
 }
