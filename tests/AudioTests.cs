@@ -73,13 +73,10 @@ public class AudioTests : IDisposable
         catch (Exception e) when (e is FormatException or EndOfStreamException) { return null; }
     }
 
-    [Fact]
-    public void SenderStreamsWhatPlaysFromWhereTheClientConnected()
+    /// <summary>Connects to a sender whose output device plays this WAV, and returns what it streams.</summary>
+    private static List<byte> SentWhilePlaying(string wav, int bytes)
     {
-        var samples = Noise(48000 * 4 * 3);
-        using (var writer = new WaveFileWriter(_wav, new WaveFormat(48000, 16, 2)))
-            writer.Write(samples, 0, samples.Length);
-        Environment.SetEnvironmentVariable("LOOPBACK_WAV", _wav);
+        Environment.SetEnvironmentVariable("LOOPBACK_WAV", wav);
         using var sender = new WasapiLoopbackSender();
         sender.Start();
         Thread.Sleep(300);
@@ -87,12 +84,40 @@ public class AudioTests : IDisposable
         using var client = new TcpClient("127.0.0.1", PortConstants.AudioTcp) { ReceiveTimeout = 5000 };
         var reader = new BinaryReader(client.GetStream());
         var received = new List<byte>();
-        while (received.Count < 48000)
+        while (received.Count < bytes)
             received.AddRange(reader.ReadBytes(reader.ReadInt32()));
+        return received;
+    }
+
+    [Fact]
+    public void SenderStreamsWhatPlaysFromWhereTheClientConnected()
+    {
+        var samples = Noise(48000 * 4 * 3);
+        using (var writer = new WaveFileWriter(_wav, new WaveFormat(48000, 16, 2)))
+            writer.Write(samples, 0, samples.Length);
+        var received = SentWhilePlaying(_wav, 48000);
 
         int from = samples.AsSpan().IndexOf(received.Take(64).ToArray());
         Assert.True(from > 0, "the stream should start where the client connected");
         Assert.Equal(samples.Skip(from).Take(received.Count), received);
+    }
+
+    [Fact]
+    public void SenderStreamsAFloatDeviceAs48kHz16BitStereo()
+    {
+        using (var writer = new WaveFileWriter(_wav, WaveFormat.CreateIeeeFloatWaveFormat(44100, 2)))
+            for (int i = 0; i < 44100 * 3; i++)
+            {
+                float sample = 0.5f * (float)Math.Sin(2 * Math.PI * 441 * i / 44100);
+                writer.WriteSample(sample);
+                writer.WriteSample(sample);
+            }
+
+        var bytes = SentWhilePlaying(_wav, 48000 * 4 / 2).ToArray();
+        var left = Enumerable.Range(0, bytes.Length / 4).Select(i => BitConverter.ToInt16(bytes, i * 4)).ToArray();
+        int rises = left.Zip(left.Skip(1), (a, b) => a < 0 && b >= 0).Count(rise => rise);
+        Assert.InRange(rises, left.Length * 441 / 48000 - 2, left.Length * 441 / 48000 + 2);
+        Assert.InRange(left.Max(), 16000, 16500);
     }
 
     [Fact]

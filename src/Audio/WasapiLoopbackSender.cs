@@ -38,7 +38,7 @@ public sealed class WasapiLoopbackSender : IDisposable
     {
         try
         {
-            _cap = new WasapiLoopbackCapture();
+            _cap = new WasapiLoopbackCapture { WaveFormat = Format }; /* alici 48 kHz 16-bit stereo oynatir */
             Format = _cap.WaveFormat;
 
             _cap.DataAvailable += (_, e) =>
