@@ -8,7 +8,7 @@ namespace UzakDestek.Client.Tests;
 public class CaptureTests
 {
     [Fact]
-    public async Task StartReturnsAndFramesOfTheScreenArriveUntilStop()
+    public async Task StartReturnsAndFramesOfTheScreenArriveUntilStopAndOnAStartAgain()
     {
         var screen = Screen.PrimaryScreen!.Bounds.Size;
         using var capture = new DxgiDesktopCapture();
@@ -31,5 +31,10 @@ public class CaptureTests
 
         capture.Stop();
         Assert.False(capture.IsRunning);
+
+        while (sizes.TryTake(out _)) { }
+        capture.Start();
+        Assert.True(sizes.TryTake(out _, 10000), "no frame arrived after starting again");
+        capture.Stop();
     }
 }

@@ -17,7 +17,8 @@ public sealed class DxgiDesktopCapture : IDisposable
     private OutputDuplication? _duplication;
     private Texture2D? _desktopTexture;
     private Task? _loop;
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
+    private int _outputIndex;
     private bool _running;
     private bool _disposed;
 
@@ -28,6 +29,7 @@ public sealed class DxgiDesktopCapture : IDisposable
     public void Start(int outputIndex = 0, int targetFps = 30)
     {
         if (_running) return;
+        if (_cts.IsCancellationRequested) { _cts.Dispose(); _cts = new(); }
 
         try
         {
@@ -52,6 +54,10 @@ public sealed class DxgiDesktopCapture : IDisposable
 
     private void CreateDeviceResources(int outputIndex)
     {
+        _outputIndex = outputIndex;
+        _duplication?.Dispose(); _duplication = null;
+        _desktopTexture?.Dispose(); _desktopTexture = null;
+        _device?.Dispose();
         using var factory = new Factory1();
         using var adapter = factory.GetAdapter1(0);
         using var output = adapter.GetOutput(outputIndex);
@@ -95,6 +101,7 @@ public sealed class DxgiDesktopCapture : IDisposable
     private bool TryAcquireNextFrame(out Bitmap? frame)
     {
         frame = null;
+        if (_duplication == null) CreateDeviceResources(_outputIndex); /* erisim kaybindan sonra yeniden */
         if (_duplication == null || _device == null) return false;
 
         try
@@ -102,6 +109,11 @@ public sealed class DxgiDesktopCapture : IDisposable
             DxResult hr = _duplication.TryAcquireNextFrame(100,
                 out var info, out SharpDX.DXGI.Resource? resource);
 
+            if (hr.Code == SharpDX.DXGI.ResultCode.AccessLost.Code)
+            {
+                _duplication.Dispose(); _duplication = null;
+                return false;
+            }
             if (hr.Failure || resource == null)
                 return false;
 
