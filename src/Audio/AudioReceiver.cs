@@ -1,6 +1,7 @@
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using NAudio.Wave;
+using UzakDestek.Client.Network;
 
 namespace UzakDestek.Client.Audio;
 
@@ -24,7 +25,7 @@ public sealed class AudioReceiver : IDisposable
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancel);
 
         _client = new TcpClient();
-        await _client.ConnectAsync(host, 45933, _cts.Token).ConfigureAwait(false);
+        await _client.ConnectAsync(host, PortConstants.AudioTcp, _cts.Token).ConfigureAwait(false);
         _client.ReceiveTimeout = 15000;
         _client.SendTimeout = 15000;
         _net = _client.GetStream();
