@@ -22,7 +22,7 @@ public sealed class WasapiLoopbackSender : IDisposable
     public WasapiLoopbackSender()
     {
         _server = TcpListener.Create(PortConstants.AudioTcp);
-        _server.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+        _server.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
     }
 
     public void Start()
