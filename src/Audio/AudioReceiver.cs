@@ -69,14 +69,14 @@ public sealed class AudioReceiver : IDisposable
                 if (blen <= 0 || blen > 128 * 1024) continue;
 
                 var buf = new byte[blen];
-                int read2 = 0;
-                while (read2 < blen)
+                int bodyRead = 0;
+                while (bodyRead < blen)
                 {
                     if (_net == null) { Dispose(); return; }
-                    int n = await _net.ReadAsync(buf.AsMemory(read2, blen - read2), ct)
+                    int n = await _net.ReadAsync(buf.AsMemory(bodyRead, blen - bodyRead), ct)
                                        .ConfigureAwait(false);
                     if (n <= 0) { Dispose(); return; }
-                    read2 += n;
+                    bodyRead += n;
                 }
 
                 try { _buf?.AddSamples(buf, 0, blen); } catch { }
