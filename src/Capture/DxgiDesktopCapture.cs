@@ -107,7 +107,7 @@ public sealed class DxgiDesktopCapture : IDisposable
         try
         {
             DxResult hr = _duplication.TryAcquireNextFrame(100,
-                out var info, out SharpDX.DXGI.Resource? resource);
+                out _, out SharpDX.DXGI.Resource? resource);
 
             if (hr.Code == SharpDX.DXGI.ResultCode.AccessLost.Code)
             {
@@ -210,7 +210,7 @@ public sealed class DxgiDesktopCapture : IDisposable
                 var bmp = new Bitmap(bounds.Width, bounds.Height, PixelFormat.Format32bppArgb);
                 using (var g = Graphics.FromImage(bmp))
                 {
-                    g.CopyFromScreen(bounds.Location, System.Drawing.Point.Empty,
+                    g.CopyFromScreen(bounds.Location, Point.Empty,
                         bounds.Size, CopyPixelOperation.SourceCopy);
                 }
 
