@@ -6,7 +6,7 @@ using UzakDestek.Client.Network;
 namespace UzakDestek.Client.Audio;
 
 /// <summary>
-/// Uzaktaki makineden akan 16-bit stereo akisini WaveOut cikisiyila oynatir.
+/// Uzaktaki makineden akan 16-bit stereo akisini WaveOut cikisiyla oynatir.
 /// </summary>
 public sealed class AudioReceiver : IDisposable
 {
@@ -42,7 +42,7 @@ public sealed class AudioReceiver : IDisposable
             _out.Init(_buf);
             _out.Play();
         }
-        catch { /* Ses cihazi hazir degil: paketleri yine de deklare edelim */ }
+        catch { /* Ses cihazi hazir degil: paketleri yine de okuyalim */ }
 
         _loop = ReceiveLoopAsync(_cts.Token);
     }

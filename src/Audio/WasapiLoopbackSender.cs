@@ -6,7 +6,7 @@ namespace UzakDestek.Client.Audio;
 
 /// <summary>
 /// Varsayilan cikis cihazindaki sesi (loopback/WASAPI) TCP akisa basar.
-/// Baglanti gelene kadar akisa bakar basmaz.
+/// Baglanti gelene kadar akisa bir sey basmaz.
 /// </summary>
 public sealed class WasapiLoopbackSender : IDisposable
 {
@@ -29,7 +29,7 @@ public sealed class WasapiLoopbackSender : IDisposable
     {
         if (_disposed) return;
 
-        try { _server.Start(); } catch { } /* port kurtulmiş: istemciler baglanamaz ama kayit devam eder */
+        try { _server.Start(); } catch { } /* port kullanimda: istemciler baglanamaz ama kayit devam eder */
         _ = AcceptLoopAsync();
         StartCapture();
     }

@@ -9,7 +9,7 @@ using MapFlags = SharpDX.Direct3D11.MapFlags;
 namespace UzakDestek.Client.Capture;
 
 /// <summary>
-/// Desktop dublicingi: GPU uzerinden kopyala, CPU'da sadece Map + MemoryCopy.
+/// Desktop duplication: GPU uzerinden kopyala, CPU'da sadece Map + MemoryCopy.
 /// </summary>
 public sealed class DxgiDesktopCapture : IDisposable
 {
@@ -39,7 +39,7 @@ public sealed class DxgiDesktopCapture : IDisposable
         }
         catch
         {
-            /* DXGI acilmak olmadi: GDI yedek */
+            /* DXGI acilamadi: GDI yedek */
             _running = true;
             _loop = Task.Run(() => GdiFallbackLoopAsync(targetFps, _cts.Token));
         }
@@ -189,8 +189,8 @@ public sealed class DxgiDesktopCapture : IDisposable
         }
         catch
         {
-            /* Aktif kullanim kesintisi (Alt-Tab, DWM depolama): false don,
-               bir sonraki cagri yeniden obtain edebilir */
+            /* Aktif kullanim kesintisi (Alt-Tab, DWM): false don,
+               bir sonraki cagri yeniden alabilir */
             return false;
         }
     }
